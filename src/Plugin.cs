@@ -64,27 +64,21 @@ namespace V2Companion
         void Awake()
         {
             SceneManager.sceneLoaded += OnSceneLoaded;
-            RegisterConfig();
+            try { RegisterConfig(); }
+            catch (Exception e) { Logger.LogWarning("Configgy not available, using default settings: " + e.Message); }
             Logger.LogInfo("V2 Companion loaded");
         }
 
         /// <summary>
-        /// Kept out of line so the Configgy types are resolved when this method is first called
-        /// rather than when Awake is compiled.
+        /// Kept out of line so the Configgy types are resolved when this method is compiled, on its
+        /// first call, rather than with Awake. Without Configgy.dll that call throws, so Awake catches.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         void RegisterConfig()
         {
-            try
-            {
-                var builder = new ConfigBuilder("you.ultrakill.v2companion", "V2 Companion");
-                builder.BuildAll();
-                Logger.LogInfo("Configgy settings registered");
-            }
-            catch (Exception e)
-            {
-                Logger.LogWarning("Configgy not available, using default settings: " + e.Message);
-            }
+            var builder = new ConfigBuilder("you.ultrakill.v2companion", "V2 Companion");
+            builder.BuildAll();
+            Logger.LogInfo("Configgy settings registered");
         }
 
         void OnDestroy()

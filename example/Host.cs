@@ -128,7 +128,8 @@ public static class Host
         if (ally == null) return "no ally";
         var agent = ally.GetComponent<NavMeshAgent>();
         var anim = ally.GetComponentInChildren<Animator>();
-        var state = anim.runtimeAnimatorController.states.FirstOrDefault(s => anim.GetCurrentAnimatorStateInfo(0).IsName(s));
+        var info = anim.GetCurrentAnimatorStateInfo(0);
+        var state = anim.runtimeAnimatorController.states.FirstOrDefault(info.IsName);
         return string.Format(CultureInfo.InvariantCulture,
             "ally at {0}, {1:F2} from the player; health {2} (EnemyIdentifier), {3} (Machine); agent speed {4}, stopped {5}, enabled {6}; animator state {7}",
             ally.transform.position, Vector3.Distance(ally.transform.position, Player.transform.position),

@@ -14,16 +14,16 @@ namespace V2Companion
     /// </summary>
     public static class V2Config
     {
-        [Configgy.Configgable("V2 Companion", null, 0, null)]
+        [Configgable("V2 Companion", null, 0, null)]
         public static bool FriendlyV2Enabled = true;
 
-        [Configgy.Configgable("V2 Companion", null, 0, null)]
+        [Configgable("V2 Companion", null, 0, null)]
         public static bool TeleportWhenFar = false;
 
-        [Configgy.Configgable("V2 Companion", null, 0, null)]
+        [Configgable("V2 Companion", null, 0, null)]
         public static float SpeedMultiplier = 1f;
 
-        [Configgy.Configgable("V2 Companion", null, 0, null)]
+        [Configgable("V2 Companion", null, 0, null)]
         public static float HealthMultiplier = 1f;
     }
 

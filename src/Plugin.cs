@@ -221,15 +221,15 @@ namespace V2Companion
 
             // Clamped so a zero or negative setting cannot give zero or negative health. Example:
             // base 10 and multiplier 1.5 give 15.
-            float hp = Mathf.Max(0.01f, V2Config.HealthMultiplier);
+            float hpMult = Mathf.Max(0.01f, V2Config.HealthMultiplier);
 
             // Health is written only when the multiplier changes, so damage taken is not undone
             // every tick. A change mid-fight sets health to the full scaled value.
-            if (!Mathf.Approximately(hp, lastHp))
+            if (!Mathf.Approximately(hpMult, lastHp))
             {
                 if (baseHealth > 0f)
                 {
-                    float health = baseHealth * hp;
+                    float health = baseHealth * hpMult;
                     var identifier = allyV2.GetComponent<EnemyIdentifier>();
                     if (identifier != null)
                         SetMember(identifier, "health", health);
@@ -239,7 +239,7 @@ namespace V2Companion
                         if (c != null && c.GetType().Name == "Machine")
                             SetMember(c, "health", health);
                 }
-                lastHp = hp;
+                lastHp = hpMult;
             }
         }
 

@@ -412,9 +412,7 @@ namespace V2Companion
                 // Only clips with a layer-0 state of the same name are kept, since CrossFade
                 // targets states by name. The first match wins, and a name containing both "run"
                 // and "walk" counts as run.
-                bool exists = allyAnim.HasState(0, Animator.StringToHash(clip.name));
-
-                if (!exists) continue;
+                if (!allyAnim.HasState(0, Animator.StringToHash(clip.name))) continue;
                 if (runState == null && (cname.Contains("run") || cname.Contains("sprint") || cname.Contains("jog")))
                     runState = clip.name;
                 else if (walkClip == null && cname.Contains("walk"))
